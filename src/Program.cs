@@ -80,10 +80,9 @@ namespace Smackdown
             }
             else
             {
-                // Only the first three characters are checked, so a fourth non-alphanumeric byte
-                // still ends up in the extension.
+                // All four characters are checked, since all four end up in the extension.
                 bool allAlphaNum = true;
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < 4; i++)
                 {
                     if (!char.IsLetterOrDigit(fileType[i]))
                     {
@@ -91,8 +90,8 @@ namespace Smackdown
                         break;
                     }
                 }
-                // The whole 4-byte tag is used as the extension when its first three characters
-                // pass, otherwise "ukn".
+                // The whole 4-byte tag is used as the extension when all four characters pass,
+                // otherwise "ukn".
                 WriteFile(pathSoFar, name, allAlphaNum ? fileType : "ukn", data);
             }
         }
@@ -114,9 +113,9 @@ namespace Smackdown
                 BinaryReader reader = new BinaryReader(infile);
                 byte[] fileType = reader.ReadBytes(4);
                 // Offset and length are counted in 2048-byte sectors, e.g. an offset of 3 means
-                // byte 6144; values are signed 16-bit, so counts past 0x7FFF read as negative.
-                int offset = reader.ReadInt16() * 2048;
-                int length = reader.ReadInt16() * 2048;
+                // byte 6144; values are unsigned 16-bit, so counts go up to 0xFFFF.
+                int offset = reader.ReadUInt16() * 2048;
+                int length = reader.ReadUInt16() * 2048;
 
                 int fileNum = 1;
                 // A zero first byte in the type tag ends the table.
@@ -140,8 +139,8 @@ namespace Smackdown
                     }
 
                     fileType = reader.ReadBytes(4);
-                    offset = reader.ReadInt16() * 2048;
-                    length = reader.ReadInt16() * 2048;
+                    offset = reader.ReadUInt16() * 2048;
+                    length = reader.ReadUInt16() * 2048;
                 }
             }
         }
