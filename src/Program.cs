@@ -98,9 +98,20 @@ namespace Smackdown
 
         static void Main(string[] args)
         {
+            string[] rest = args.Skip(1).ToArray();
+            switch (args.FirstOrDefault())
+            {
+                case "EVMT": EVMTMain(rest); return;
+                case "UsedCutscenes": UsedCutscenesMain(rest); return;
+                case "UsedCutsceneStuff": UsedCutsceneStuffMain(rest); return;
+            }
+
             if (args.Length < 2)
             {
                 Console.WriteLine("Usage: UnpacTheSmack <c:/path/to/a/smackdown.pac> <outdir>");
+                Console.WriteLine("       UnpacTheSmack EVMT <indir> <outdir>");
+                Console.WriteLine("       UnpacTheSmack UsedCutscenes <widthmax> <cutscene dir> <outdir>");
+                Console.WriteLine("       UnpacTheSmack UsedCutsceneStuff <cutscene dir> <outdir>");
                 return;
             }
 
@@ -169,10 +180,10 @@ namespace Smackdown
 
         static void UsedCutsceneStuffMain(string[] args)
         {
-            var allCuketxt = new List<string>(File.ReadAllLines(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\pacs\C2.dpac\CSN\evtx.ukn", Encoding.UTF8));
+            var allCuketxt = new List<string>(File.ReadAllLines(Path.Combine(args[0], "evtx.ukn"), Encoding.UTF8));
             HashSet<byte> usedXAids = new HashSet<byte>();
             List<string> usedStuff = new List<string>();
-            byte[] evtbytes = File.ReadAllBytes(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\pacs\C2.dpac\CSN\emtb.ukn");
+            byte[] evtbytes = File.ReadAllBytes(Path.Combine(args[0], "emtb.ukn"));
             // The array is pinned so the raw pointer stays valid while records are marshalled out
             // of it.
             GCHandle evtHandle = GCHandle.Alloc(evtbytes, GCHandleType.Pinned);
@@ -208,10 +219,10 @@ namespace Smackdown
                 // Lines still non-null were never referenced by any record.
                 List<string> unused = allCuketxt.FindAll(str => str != null);
 
-                File.WriteAllLines(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\unused\cutscene.txt", unused.ToArray(), Encoding.UTF8);
-                File.WriteAllLines(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\unused\usedcutscene.txt", usedStuff.ToArray(), Encoding.UTF8);
+                File.WriteAllLines(Path.Combine(args[1], "cutscene.txt"), unused.ToArray(), Encoding.UTF8);
+                File.WriteAllLines(Path.Combine(args[1], "usedcutscene.txt"), usedStuff.ToArray(), Encoding.UTF8);
 
-                using (StreamWriter sw = File.CreateText(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\unused\usedxaids.txt"))
+                using (StreamWriter sw = File.CreateText(Path.Combine(args[1], "usedxaids.txt")))
                 {
                     foreach (byte id in usedXAids)
                     {
@@ -224,7 +235,7 @@ namespace Smackdown
         static void UsedCutscenesMain(string[] args)
         {
             int widthmax = int.Parse(args[0]);
-            byte[] evtbytes = File.ReadAllBytes(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\pacs\C2.dpac\CSN\emtb.ukn");
+            byte[] evtbytes = File.ReadAllBytes(Path.Combine(args[1], "emtb.ukn"));
             HashSet<ushort> usedStuff = new HashSet<ushort>();
             GCHandle evtHandle = GCHandle.Alloc(evtbytes, GCHandleType.Pinned);
             IntPtr ptr = evtHandle.AddrOfPinnedObject();
@@ -242,7 +253,7 @@ namespace Smackdown
             evtHandle.Free();
 
             {
-                using (StreamWriter sw = File.CreateText(@"C:\Users\Jalvazo\Downloads\SmackDown2-Europe\unused\usedids.txt"))
+                using (StreamWriter sw = File.CreateText(Path.Combine(args[2], "usedids.txt")))
                 {
                     int width = 0;
                     foreach (ushort id in usedStuff)
@@ -270,7 +281,7 @@ namespace Smackdown
                 string evmtFilename = Path.Combine(subdir, "0000.ukn");
                 // Each subdirectory's 0000.ukn is written to a text file named after that
                 // subdirectory.
-                string outFilename = string.Format(@"{0}\{1}.txt", args[1], Path.GetFileNameWithoutExtension(subdir));
+                string outFilename = Path.Combine(args[1], Path.GetFileNameWithoutExtension(subdir) + ".txt");
                 using (FileStream fs = new FileStream(evmtFilename, FileMode.Open))
                 {
                     using (FileStream outfs = new FileStream(outFilename, FileMode.Create))

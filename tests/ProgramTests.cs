@@ -123,6 +123,80 @@ namespace Smackdown.Tests
             Assert.Equal(new[] { Path.Combine("TOP1.PAC", "3.ukn") }, Files(outDir));
         }
 
+        // 26-byte cutscene records: unknown, id, six text ids, six XA ids, flags.
+        string Cutscenes(params (ushort id, ushort[] texts, byte[] xaIds)[] records)
+        {
+            string cutsceneDir = Directory.CreateDirectory(Path.Combine(dir, "CSN")).FullName;
+            using (var writer = new BinaryWriter(File.Create(Path.Combine(cutsceneDir, "emtb.ukn"))))
+            {
+                foreach (var (id, texts, xaIds) in records)
+                {
+                    writer.Write((ushort)0);
+                    writer.Write(id);
+                    foreach (ushort text in texts)
+                    {
+                        writer.Write(text);
+                    }
+                    writer.Write(xaIds);
+                    writer.Write(0u);
+                }
+            }
+            return cutsceneDir;
+        }
+
+        static readonly ushort[] NoTexts = { 0xffff, 0xffff, 0xffff, 0xffff, 0xffff, 0xffff };
+        static readonly byte[] NoXAIds = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+
+        [Fact]
+        public void ReportsUsedCutsceneIds()
+        {
+            string cutsceneDir = Cutscenes((0x10, NoTexts, NoXAIds), (0x20, NoTexts, NoXAIds), (0x10, NoTexts, NoXAIds), (0xffff, NoTexts, NoXAIds));
+
+            Run("UsedCutscenes", "2", cutsceneDir, dir);
+
+            Assert.Equal("0010 0020 " + Environment.NewLine + "ffff ", File.ReadAllText(Path.Combine(dir, "usedids.txt")));
+        }
+
+        [Fact]
+        public void ReportsUsedAndUnusedCutsceneLines()
+        {
+            string cutsceneDir = Cutscenes(
+                (0x10, new ushort[] { 2, 0, 999, 2, 1000, 0xffff }, new byte[] { 1, 2, 1, 0, 0, 0 }),
+                (0xffff, NoTexts, NoXAIds));
+            File.WriteAllLines(Path.Combine(cutsceneDir, "evtx.ukn"), new[] { "zero", "one", "two", "three" });
+
+            Run("UsedCutsceneStuff", cutsceneDir, dir);
+
+            Assert.Equal(new[] { "two", "zero" }, File.ReadAllLines(Path.Combine(dir, "usedcutscene.txt")));
+            Assert.Equal(new[] { "one", "three" }, File.ReadAllLines(Path.Combine(dir, "cutscene.txt")));
+            Assert.Equal(new[] { "1", "2", "0", "ff" }, File.ReadAllLines(Path.Combine(dir, "usedxaids.txt")));
+        }
+
+        [Fact]
+        public void DumpsTheEventTableOfEachFolder()
+        {
+            string inDir = Path.Combine(dir, "in");
+            string outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
+            byte[] entry = { 0x02, 0x01, 0x03, 0x04, 0x10, 0x00, 0x35, 0x12 };
+            byte[] allSet = { 0xff, 0xff, 0xff, 0x00, 0xff, 0xff, 0xff, 0xff };
+            foreach (var (name, table) in new[] { ("A.PAC", new byte[][] { entry }), ("B", new byte[][] { entry, allSet }) })
+            {
+                string sub = Directory.CreateDirectory(Path.Combine(inDir, name)).FullName;
+                File.WriteAllBytes(Path.Combine(sub, "0000.ukn"), BitConverter.GetBytes(table.Length).Concat(table.SelectMany(e => e)).ToArray());
+            }
+
+            Run("EVMT", inDir, outDir);
+
+            Assert.Equal(new[] { "A.txt", "B.txt" }, Files(outDir));
+            Assert.Equal(new[]
+            {
+                "Entries: 2(2), ukn size 14",
+                "Entry 1 at 4 - 102, 3, 4, 50010, 123",
+                "Entry 2 at c - ffff, ff, 0, fffff, fff",
+                "Post-header read offset = 14",
+            }, File.ReadAllLines(Path.Combine(outDir, "B.txt")));
+        }
+
         [Fact]
         public void PrintsUsageWithoutArguments()
         {
