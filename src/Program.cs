@@ -70,9 +70,9 @@ namespace Smackdown
 
         static void RecurseOrWrite(byte[] data, string pathSoFar, string name)
         {
-            // Assumes data has at least 4 bytes; a shorter subfile throws here.
-            string fileType = Encoding.UTF8.GetString(data, 0, 4);
-            if (fileType.IndexOf("PAC ", StringComparison.CurrentCultureIgnoreCase) == 0)
+            // A subfile shorter than 4 bytes gives a shorter tag, and so the "ukn" extension.
+            string fileType = Encoding.UTF8.GetString(data, 0, Math.Min(4, data.Length));
+            if (fileType.IndexOf("PAC ", StringComparison.Ordinal) == 0)
             {
                 string path = pathSoFar + name + ".PAC";
                 Console.WriteLine("Recursing for {0}...", path);
@@ -80,11 +80,12 @@ namespace Smackdown
             }
             else
             {
-                // All four characters are checked, since all four end up in the extension.
+                // All four characters are checked, since all four end up in the extension; a tag
+                // that decodes to fewer characters fails.
                 bool allAlphaNum = true;
                 for (int i = 0; i < 4; i++)
                 {
-                    if (!char.IsLetterOrDigit(fileType[i]))
+                    if (i >= fileType.Length || !char.IsLetterOrDigit(fileType[i]))
                     {
                         allAlphaNum = false;
                         break;
@@ -132,7 +133,8 @@ namespace Smackdown
                 // A zero first byte in the type tag ends the table.
                 while (fileType[0] != 0)
                 {
-                    string s = Encoding.UTF8.GetString(fileType);
+                    // Characters that can't stand in a file name, such as a zero byte, become '_'.
+                    string s = string.Join("_", Encoding.UTF8.GetString(fileType).Split(Path.GetInvalidFileNameChars()));
 
                     // Zero-length entries are skipped but the table walk continues.
                     if (length > 0)

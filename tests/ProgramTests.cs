@@ -114,13 +114,14 @@ namespace Smackdown.Tests
         }
 
         [Fact]
-        public void ChecksAllFourTagCharactersForTheExtension()
+        public void KeepsTagCharactersThatCantNameAFileOutOfNames()
         {
             string outDir = Path.Combine(dir, "out");
+            byte[] twoByteLetter = { 0xc3, 0xa9, 0x41, 0x42 };
 
-            Run(Archive(("TOP1", 2, 1, Pac((3, Bytes("AB1\0rest"))))), outDir);
+            Run(Archive(("TOP\0", 2, 1, Pac((3, Bytes("AB1\0rest")), (4, twoByteLetter), (5, new byte[0]), (6, Bytes("pac x"))))), outDir);
 
-            Assert.Equal(new[] { Path.Combine("TOP1.PAC", "3.ukn") }, Files(outDir));
+            Assert.Equal(new[] { "3.ukn", "4.ukn", "5.ukn", "6.ukn" }.Select(f => Path.Combine("TOP_.PAC", f)), Files(outDir));
         }
 
         // 26-byte cutscene records: unknown, id, six text ids, six XA ids, flags.
