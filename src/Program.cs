@@ -284,7 +284,7 @@ namespace Smackdown
                 // Each subdirectory's 0000.ukn is written to a text file named after that
                 // subdirectory.
                 string outFilename = Path.Combine(args[1], Path.GetFileNameWithoutExtension(subdir) + ".txt");
-                using (FileStream fs = new FileStream(evmtFilename, FileMode.Open))
+                using (FileStream fs = new FileStream(evmtFilename, FileMode.Open, FileAccess.Read))
                 {
                     using (FileStream outfs = new FileStream(outFilename, FileMode.Create))
                     {
