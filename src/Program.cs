@@ -28,8 +28,7 @@ namespace Smackdown
             MemoryStream stream = new MemoryStream(data, false);
             BinaryReader reader = new BinaryReader(stream);
 
-            char[] headerType = new char[4];
-            headerType = reader.ReadChars(4);
+            char[] headerType = reader.ReadChars(4);
 
             if (new String(headerType) != "PAC ")
             {
@@ -308,7 +307,7 @@ namespace Smackdown
                             uint unknownNum2 = (unknownNum1 << 16) | flagRest1;
                             // The upper 12 bits of flagRest2 form the event number, e.g. 0x1235
                             // gives 0x123.
-                            uint eventNum = (uint)(flagRest2 & 0xFFFFFFF0) >> 4;
+                            uint eventNum = (flagRest2 & 0xFFFFFFF0) >> 4;
 
                             text.WriteLine("Entry {0} at {1:x} - {2:x}, {3:x}, {4:x}, {5:x}, {6:x}", i + 1, fs.Position - 8, unknownFlag, flag1, flag2, unknownNum2, eventNum);
                         }
